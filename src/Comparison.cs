@@ -6,8 +6,6 @@ using LanmeLio.Kit;
 
 namespace LanmeLio.Replace
 {
-    internal enum CompareKind { NoBefore, NoBatteryNow, Same, Swapped, Unclear }
-
     /// <summary>
     /// The result of comparing a saved snapshot with the packs reported now. Make is the only way
     /// to build one, and the Kind decides which of the other members are filled in.

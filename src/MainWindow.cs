@@ -537,7 +537,7 @@ namespace LanmeLio.Replace
             string batterySub = data.Packs.Count == 0 ? "no battery found"
                 : pack.Health != null ? Fmt.Percent(pack.Health.Value, 0) + " health" : "no capacity data";
             stages.SetStage(StageBattery, stage == StageBattery, batterySub,
-                need.Level == NeedLevel.Fine ? Tone.Good : need.Level == NeedLevel.Now || need.Level == NeedLevel.Plan ? Tone.Warn : Tone.Neutral);
+                need.Level == NeedLevel.None ? Tone.Good : need.Level == NeedLevel.Now || need.Level == NeedLevel.Plan ? Tone.Warn : Tone.Neutral);
 
             switch (SwellNow)
             {
@@ -562,14 +562,14 @@ namespace LanmeLio.Replace
             else
             {
                 SetTickStage(StagePrepare, Guidance.Prepare(plan.Track, data.PlanBitLocker));
-                if (plan.Track == SwapTrack.Unknown) stages.SetStage(StageSwap, stage == StageSwap, "pick the kind", Tone.Neutral);
+                if (plan.Track == SwapTrack.None) stages.SetStage(StageSwap, stage == StageSwap, "pick the kind", Tone.Neutral);
                 else SetTickStage(StageSwap, Guidance.Steps(plan.Track));
             }
 
             // This uses plan.SwapDone, whereas the Swapped property always passes true, so the tab
             // can read "same battery?" only after the user has marked the swap done.
             Comparison c = Comparison.Make(plan.Before, data.Packs, Now, plan.SwapDone);
-            string afterSub = c.Kind == CompareKind.None ? "no snapshot yet"
+            string afterSub = c.Kind == CompareKind.NoBefore ? "no snapshot yet"
                 : c.Kind == CompareKind.Swapped ? "new battery found"
                 : c.Kind == CompareKind.Same ? (plan.SwapDone ? "same battery?" : "snapshot saved")
                 : c.Kind == CompareKind.NoBatteryNow ? "no battery now" : "unclear";
@@ -696,9 +696,9 @@ namespace LanmeLio.Replace
                 cards.Add(facts2);
             }
 
-            // Relies on the order of NeedLevel: Soon and everything above it gets the stronger
+            // Relies on the order of NeedLevel: Plan and everything above it gets the stronger
             // button text.
-            SetBatteryCta(n.Level >= NeedLevel.Soon ? "Find the right battery" : "Batteries for this laptop");
+            SetBatteryCta(n.Level >= NeedLevel.Plan ? "Find the right battery" : "Batteries for this laptop");
             cards.Add(batteryCta);
         }
 
@@ -941,7 +941,7 @@ namespace LanmeLio.Replace
             track.Load(plan.Track);
             cards.Add(track);
 
-            if (plan.Track != SwapTrack.Unknown)
+            if (plan.Track != SwapTrack.None)
             {
                 swapNotice.Set(Tone.Info, "The laptop is off during the swap, so you can't read this page then. Print the plan or put it on your phone first.", "Save plan", SavePlan);
                 cards.Add(swapNotice);
@@ -961,7 +961,7 @@ namespace LanmeLio.Replace
         private void RenderAfter(List<CardBase> cards)
         {
             Comparison c = Comparison.Make(plan.Before, data.Packs, Now, plan.SwapDone);
-            if (c.Kind == CompareKind.None)
+            if (c.Kind == CompareKind.NoBefore)
             {
                 if (data.Packs.Count > 0)
                 {

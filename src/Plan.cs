@@ -36,7 +36,7 @@ namespace LanmeLio.Replace
         public bool IsEmpty
         {
             // AnsweredOn is not checked, so a date alone still counts as empty.
-            get { return Track == SwapTrack.Unknown && Answers.Count == 0 && Ticks.Count == 0 && Fields.Count == 0 && Before == null; }
+            get { return Track == SwapTrack.None && Answers.Count == 0 && Ticks.Count == 0 && Fields.Count == 0 && Before == null; }
         }
 
         public JsonObject ToJson()
@@ -46,9 +46,9 @@ namespace LanmeLio.Replace
             o.Add("format", 1);
             o.Add("track", Track.ToString());
             var a = new JsonObject();
-            // Unknown answers are not written, and FromJson drops them too. Ordinal sorting keeps
+            // None answers are not written, and FromJson drops them too. Ordinal sorting keeps
             // the output stable between saves.
-            foreach (var kv in Answers.OrderBy(k => k.Key, StringComparer.Ordinal)) if (kv.Value != Answer.Unknown) a.Add(kv.Key, kv.Value.ToString());
+            foreach (var kv in Answers.OrderBy(k => k.Key, StringComparer.Ordinal)) if (kv.Value != Answer.None) a.Add(kv.Key, kv.Value.ToString());
             o.Add("answers", a);
             o.Add("answeredOn", AnsweredOn == null ? null : AnsweredOn.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
             o.Add("ticks", Ticks.OrderBy(t => t, StringComparer.Ordinal).ToList());
@@ -69,7 +69,7 @@ namespace LanmeLio.Replace
             var an = Json.Obj(o, "answers");
             if (an != null) foreach (var kv in an)
             {
-                Answer v; if (Enum.TryParse(Convert.ToString(kv.Value, CultureInfo.InvariantCulture), true, out v) && Enum.IsDefined(typeof(Answer), v) && v != Answer.Unknown)
+                Answer v; if (Enum.TryParse(Convert.ToString(kv.Value, CultureInfo.InvariantCulture), true, out v) && Enum.IsDefined(typeof(Answer), v) && v != Answer.None)
                     p.Answers[kv.Key] = v;
             }
             DateTime d; if (DateTime.TryParseExact((Json.Str(o, "answeredOn") ?? ""), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out d)) p.AnsweredOn = d;

@@ -117,7 +117,7 @@ namespace LanmeLio.Replace
                     break;
             }
             // The date is shown only once every question has an answer.
-            if (plan.AnsweredOn != null && swell != SwellResult.NotComplete)
+            if (plan.AnsweredOn != null && swell != SwellResult.Incomplete)
                 chk.Add(LineKind.Fact, "Answered on: " + plan.AnsweredOn.Value.ToString("d MMM yyyy", C), null);
             sections.Add(chk);
 
@@ -152,7 +152,7 @@ namespace LanmeLio.Replace
                 prep.Ticks(prepTicks);
                 sections.Add(prep);
 
-                if (plan.Track == SwapTrack.NotChosen)
+                if (plan.Track == SwapTrack.None)
                     sections.Add(new Section("Swap").Add(LineKind.Text, null,
                         "Pick \"Removable pack\" or \"Internal pack\" in the app to add the steps."));
                 else
