@@ -174,10 +174,9 @@ namespace LanmeLio.Kit {
             if (v == null) { b.Append("null"); return; }
             if (v is string) { Quote(b, (string)v); return; }
             if (v is bool) { b.Append((bool)v ? "true" : "false"); return; }
-            if (v is double || v is float) { b.Append(Convert.ToDouble(v, C).ToString("R", C)); return; }
-            if (v is int || v is long || v is short || v is uint || v is ulong || v is ushort || v is byte || v is decimal) {
-                b.Append(Convert.ToString(v, C)); return;
-            }
+            // The plan writes its numbers as int, long and double.
+            if (v is double) { b.Append(((double)v).ToString("R", C)); return; }
+            if (v is int || v is long) { b.Append(Convert.ToString(v, C)); return; }
             IEnumerable<KeyValuePair<string, object>> members = v as IEnumerable<KeyValuePair<string, object>>;
             if (members != null) { WriteObject(b, members, indented, depth); return; }
             IEnumerable items = v as IEnumerable;
