@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -194,7 +195,7 @@ namespace LanmeLio.Replace.Tests
         }
     }
 
-    /// <summary>The kit's page: cards in twelve columns by their Span, in a wide and a narrow window.</summary>
+    /// <summary>The kit's page: cards in twelve columns by their Span, in a wide and a narrow window, and the wheel that scrolls it.</summary>
     public sealed class Layout
     {
         [Fact]
@@ -223,6 +224,28 @@ namespace LanmeLio.Replace.Tests
                 // The header's buttons no longer fit beside the name and go under it.
                 Assert.True(w.Form.Header.Height > header);
                 Assert.All(Harness.All<FlatButton>(w.Form.Header), b => Assert.True(b.Right <= w.Form.Header.Width));
+            }
+        }
+
+        [Fact]
+        public void TheWheelScrollsThePageUnderThePointerWhateverHoldsTheFocus()
+        {
+            using (Win w = new Win())
+            using (Form dialog = new Form())
+            {
+                CardBase stages = w.Card<StageCard>();
+                int top = stages.Top;
+                IMessageFilter filter = w.Form;
+                // One notch down, sent as Mono sends it: to the focused control, here none at all.
+                Message m = Message.Create(IntPtr.Zero, 0x020A, (IntPtr)(-120 << 16), IntPtr.Zero);
+                Cursor.Position = w.Form.Header.PointToScreen(new Point(10, 10));
+                Assert.False(filter.PreFilterMessage(ref m));
+                Cursor.Position = stages.PointToScreen(new Point(10, 10));
+                Message forDialog = Message.Create(dialog.Handle, 0x020A, (IntPtr)(-120 << 16), IntPtr.Zero);
+                Assert.False(filter.PreFilterMessage(ref forDialog));
+                Assert.Equal(top, stages.Top);
+                Assert.True(filter.PreFilterMessage(ref m));
+                Assert.True(stages.Top < top, "The page scrolled down.");
             }
         }
     }

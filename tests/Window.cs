@@ -73,6 +73,12 @@ namespace LanmeLio.Replace.Tests
                 Assert.Equal(5, w.Stage);
                 Harness.Click(w.Button("Back: Swap"));
                 Assert.Equal(4, w.Stage);
+                // A ticked row keeps the focus; once its stage is gone, the keys must reach a control still shown.
+                Harness.Choose(Harness.All<Segments>(w.Card<TrackCard>()).Single(), "Internal pack");
+                Harness.Click(w.Row("Undo the bottom screws"));
+                Assert.True(w.Row("Undo the bottom screws").Focused);
+                Harness.Shortcut(w.Form, Keys.Control | Keys.D6);
+                Assert.Contains(w.Cards, c => c.ContainsFocus);
                 Harness.Shortcut(w.Form, Keys.Control | Keys.D2);
                 Assert.Single(w.Cards.OfType<QuestionCard>());
                 Harness.Shortcut(w.Form, Keys.F5);
