@@ -52,8 +52,7 @@ namespace LanmeLio.Replace
             string want = string.IsNullOrEmpty(it.ActionKey) ? null : it.ActionText;
             if (button != null && button.Text != want)
             {
-                Controls.Remove(button);
-                button.Dispose();
+                CardBase.RemoveButton(button);
                 button = null;
             }
             if (button == null && want != null)

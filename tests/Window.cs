@@ -153,6 +153,8 @@ namespace LanmeLio.Replace.Tests
                 Harness.Click(w.Button("Save it"));
                 Assert.Contains("\"name\":\"DELL MXV9V\"", w.Saved("before"));
                 Assert.Equal("saved", w.Row("Snapshot of the old battery").Item.Value);
+                // The clicked button held the focus and is gone with its row's new state; the keys must reach a control still shown.
+                Assert.Contains(w.Cards, c => c.ContainsFocus);
 
                 FlatButton save = Harness.All<FlatButton>(w.Card("Get ready")).Single(b => b.Text == "Save plan");
                 Assert.Equal(new[] { "Save the battery replacement plan" }, Harness.Answering(() => Harness.Click(save)));

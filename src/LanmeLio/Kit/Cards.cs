@@ -172,9 +172,7 @@ namespace LanmeLio.Kit {
 
         public void SetItems(IEnumerable<Item> list) {
             foreach (FlatButton b in buttons) {
-                if (b == null) continue;
-                Controls.Remove(b);
-                b.Dispose();
+                if (b != null) RemoveButton(b);
             }
             buttons.Clear();
             items.Clear();
@@ -369,10 +367,7 @@ namespace LanmeLio.Kit {
         /// <summary>Also removes the buttons of earlier calls, because a window reuses its message card.</summary>
         public void Set(Tone newTone, string newTitle, string newBody, bool newBusy) {
             tone = newTone; heading = newTitle; body = newBody; busy = newBusy;
-            foreach (FlatButton b in actions) {
-                Controls.Remove(b);
-                b.Dispose();
-            }
+            foreach (FlatButton b in actions) RemoveButton(b);
             actions.Clear();
             spin.Enabled = busy;
             Invalidate();
