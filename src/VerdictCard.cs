@@ -21,18 +21,20 @@ namespace LanmeLio.Replace {
             Span = 9;
         }
 
-        // A verdict on the need level; the three-step scale is measured and drawn along with it
-        // unless a plain message was set.
+        // A verdict on the need level. It clears a plain message set before, so the tone comes
+        // from the level and the three-step scale is measured and drawn along with it.
         public void Set(NeedLevel newLevel, string newHeading, string newSummary, string newNote) {
+            plain = null;
             level = newLevel; heading = newHeading; summary = newSummary; note = newNote;
             Invalidate();
         }
 
         // A message without a need level: the caller picks the tone and the scale is left out.
         public void SetPlain(Tone newTone, string newHeading, string newSummary, string newNote) {
-            plain = newTone;
-            // Goes through Set so that fields, layout and repaint stay on one path.
+            // Goes through Set so that fields, layout and repaint stay on one path. The tone is
+            // set after it, because Set clears it.
             Set(NeedLevel.Unknown, newHeading, newSummary, newNote);
+            plain = newTone;
         }
 
         Tone ToneOf {
