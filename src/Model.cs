@@ -428,8 +428,8 @@ namespace LanmeLio.Replace
 
         public static string Progress(IList<TickItem> items)
         {
-            int ticked = items.Count(i => i.Done);
-            // Live items are left out of the total because they reflect what Windows reports, not
+            int ticked = items.Count(i => i.Done && !i.Live);
+            // Live items are left out of both counts because they reflect what Windows reports, not
             // a user's tick.
             return ticked.ToString(C) + " of " + items.Count(i => !i.Live).ToString(C) + " ticked";
         }
