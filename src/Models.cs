@@ -1,7 +1,3 @@
-using System.Management;
-using Microsoft.Win32;
-using LanmeLio.Kit;
-
 namespace LanmeLio.Replace {
     /// <summary>How urgently a replacement is needed.</summary>
     internal enum NeedLevel { Unknown = -1, None, Plan, Now }

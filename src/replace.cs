@@ -1,13 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 using LanmeLio.Kit;
 
 namespace LanmeLio.Replace {

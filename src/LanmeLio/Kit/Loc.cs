@@ -1,5 +1,3 @@
-using System.Windows.Forms;
-
 namespace LanmeLio.Kit {
     /// <summary>
     /// Neutral is 0, so default(Tone) is Neutral.
