@@ -60,7 +60,7 @@ namespace LanmeLio.Replace
             // A cycle count only goes up, and not by much more than a few a day.
             // One counter at zero is nothing to go by: laptops that keep no
             // cycle tally report zero.
-            if (a.Cycles != null && a.Cycles.Value > 0 && b.Cycles != null) { var dropped = b.Cycles.Value - a.Cycles.Value; if (dropped < 0) return false; if (dropped > 20 + 4.0 * Math.Max(0, days)) return false; score += 2; }
+            if (a.Cycles != null && a.Cycles.Value > 0 && b.Cycles != null) { var added = b.Cycles.Value - a.Cycles.Value; if (added < 0) return false; if (added > 20 + 4.0 * Math.Max(0, days)) return false; score += 2; }
 
             // A very different full charge is more telling: the same pack in the
             // same laptop does not come back several percent up, and it does not
@@ -193,17 +193,17 @@ namespace LanmeLio.Replace
 
             if (old != null)
             {
-                bool a1, a2; var oc = Spec.Cells(V(old), out a1); var nc = Spec.Cells(V(p), out a2);
+                bool oldSure, newSure; var oc = Spec.Cells(V(old), out oldSure); var nc = Spec.Cells(V(p), out newSure);
                 if (oc != null && nc != null && oc.Value != nc.Value)
                 {
                     // Bad is only given when both out flags from Spec.Cells are set. Otherwise the
                     // mismatch is only a Warn.
-                    if (a1 && a2 != false) note(new Finding(Tone.Bad, "Different voltage class", "The old pack was in the " + Spec.ClassName(oc.Value) + ", the new one reports the " + Spec.ClassName(nc.Value) + ". Shut down, unplug the charger and compare the labels before you use it.", Spec.Volts(V(p).Value)));
+                    if (oldSure && newSure != false) note(new Finding(Tone.Bad, "Different voltage class", "The old pack was in the " + Spec.ClassName(oc.Value) + ", the new one reports the " + Spec.ClassName(nc.Value) + ". Shut down, unplug the charger and compare the labels before you use it.", Spec.Volts(V(p).Value)));
                     else note(new Finding(Tone.Warn, "Compare the volts on both labels", "The reported voltages point to different classes, but this reading is not reliable on every laptop.", Spec.Volts(V(p).Value)));
                 }
                 else if (oc != null && nc != null)
                 {
-                    if (a1 && a2 != false) note(new Finding(Tone.Good, "Same voltage class", "Old and new both report the " + Spec.ClassName(oc.Value) + ".", Spec.Volts(V(p).Value)));
+                    if (oldSure && newSure != false) note(new Finding(Tone.Good, "Same voltage class", "Old and new both report the " + Spec.ClassName(oc.Value) + ".", Spec.Volts(V(p).Value)));
                 }
             }
 
@@ -221,10 +221,10 @@ namespace LanmeLio.Replace
             if (old == null) { Tone = worst; return; }
 
             Tone = worst;
-            var r = RuntimeRatio; var using_ = r == null ? "" : " At the same power draw the laptop should run about " + Times(r.Value) + " as long as before (an estimate from the capacities).";
-            if (worst == Tone.Bad) { Headline = "New battery found, but check it"; Summary = "It is not the pack from the snapshot of " + D(TakenOf) + ", but something doesn't look like a good new battery." + using_; }
-            else if (worst == Tone.Warn) { Headline = "New battery found, with a note"; Summary = "It is not the pack from the snapshot of " + D(TakenOf) + ". Read the notes below." + using_; }
-            else { Headline = "New battery found"; Summary = "It is not the pack from the snapshot of " + D(TakenOf) + ", and the numbers look right." + using_; }
+            var r = RuntimeRatio; var runtimeNote = r == null ? "" : " At the same power draw the laptop should run about " + Times(r.Value) + " as long as before (an estimate from the capacities).";
+            if (worst == Tone.Bad) { Headline = "New battery found, but check it"; Summary = "It is not the pack from the snapshot of " + D(TakenOf) + ", but something doesn't look like a good new battery." + runtimeNote; }
+            else if (worst == Tone.Warn) { Headline = "New battery found, with a note"; Summary = "It is not the pack from the snapshot of " + D(TakenOf) + ". Read the notes below." + runtimeNote; }
+            else { Headline = "New battery found"; Summary = "It is not the pack from the snapshot of " + D(TakenOf) + ", and the numbers look right." + runtimeNote; }
         }
 
         private DateTime TakenOf { get; set; }

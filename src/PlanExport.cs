@@ -66,19 +66,19 @@ namespace LanmeLio.Replace
             // A swollen pack comes first.
             if (stop)
             {
-                var stop1 = new Section("STOP: possible swollen battery");
-                stop1.Add(LineKind.Alert, "Reported: " + string.Join("; ",
+                var stopBox = new Section("STOP: possible swollen battery");
+                stopBox.Add(LineKind.Alert, "Reported: " + string.Join("; ",
                     Swell.Signs(plan.Answers, Answer.Yes).ToArray()) + ".",
                     "Don't do the swap yourself.");
                 // The do-list is numbered from 1.
                 for (int i = 0; i < Guidance.SwollenDo.Length; i++)
-                    stop1.Lines.Add(new Line { Kind = LineKind.Number, Number = i + 1, Text = Guidance.SwollenDo[i] });
-                stop1.Add(LineKind.Text, "Never do this:", null);
-                foreach (string s in Guidance.SwollenDont) stop1.Add(LineKind.Bullet, null, s);
-                stop1.Add(LineKind.Alert, "Emergency:",
+                    stopBox.Lines.Add(new Line { Kind = LineKind.Number, Number = i + 1, Text = Guidance.SwollenDo[i] });
+                stopBox.Add(LineKind.Text, "Never do this:", null);
+                foreach (string s in Guidance.SwollenDont) stopBox.Add(LineKind.Bullet, null, s);
+                stopBox.Add(LineKind.Alert, "Emergency:",
                     "Smoke, hissing, popping, a sudden bulge or a battery too hot to touch: "
                     + "move everyone away, don't touch it and call the emergency services.");
-                sections.Add(stop1);
+                sections.Add(stopBox);
             }
 
             // --- where it is now, and what it needs -------------------------------------------
@@ -219,11 +219,11 @@ namespace LanmeLio.Replace
             add("Charge cycles", p.Cycles.HasValue ? (p.Cycles.Value == 0 ? "0 (new, or not counted)" : p.Cycles.Value.ToString("#,0", C)) : null);
             // Millivolts to volts, e.g. 11400 becomes 11.4.
             string volts = p.DesignVoltageMV.HasValue ? Spec.Volts(p.DesignVoltageMV.Value / 1000.0) : null;
-            bool guess = false;
+            bool sure = false;
             // The cell count is discarded; only the out flag decides the note on the design
             // voltage.
-            if (p.DesignVoltageMV.HasValue) Spec.Cells(p.DesignVoltageMV.Value / 1000.0, out guess);
-            add("Design voltage", volts == null ? null : guess ? volts : volts + " (check the label)");
+            if (p.DesignVoltageMV.HasValue) Spec.Cells(p.DesignVoltageMV.Value / 1000.0, out sure);
+            add("Design voltage", volts == null ? null : sure ? volts : volts + " (check the label)");
             add("Voltage now", p.VoltageMV.HasValue ? Spec.Volts(p.VoltageMV.Value / 1000.0) : null);
             // Unlike the other facts, a missing date of make is left out entirely.
             if (p.Made.HasValue) add("Made", p.Made.Value.ToString("MMM yyyy", C));
@@ -246,7 +246,7 @@ namespace LanmeLio.Replace
                 foreach (Line l in s.Lines)
                 {
                     // Tick and Fact lines use JoinDot instead of this.
-                    string head = Join(l.Head, l.Text);
+                    string joined = Join(l.Head, l.Text);
                     switch (l.Kind)
                     {
                         case LineKind.Tick:
@@ -255,10 +255,10 @@ namespace LanmeLio.Replace
                                 + (l.Number > 0 ? l.Number + ". " : "") + JoinDot(l.Head, l.Text));
                             break;
                         case LineKind.Fact: sb.AppendLine("- " + JoinDot(l.Head, l.Text)); break;
-                        case LineKind.Bullet: sb.AppendLine("- " + head); break;
-                        case LineKind.Number: sb.AppendLine(l.Number + ". " + head); break;
-                        case LineKind.Alert: sb.AppendLine("! " + head); break;
-                        default: sb.AppendLine(head); break;
+                        case LineKind.Bullet: sb.AppendLine("- " + joined); break;
+                        case LineKind.Number: sb.AppendLine(l.Number + ". " + joined); break;
+                        case LineKind.Alert: sb.AppendLine("! " + joined); break;
+                        default: sb.AppendLine(joined); break;
                     }
                 }
             }

@@ -8,7 +8,7 @@ namespace LanmeLio.Replace
     /// <summary>The one question Windows cannot answer. Nothing is detected and nothing is recommended.</summary>
     internal sealed class TrackCard : CardBase
     {
-        const string Text1 = "Removable: the pack slides out after you move a latch on the bottom, without tools. Internal: you have to unscrew the bottom cover. Most laptops of the last ten years are internal. Windows can't tell, so pick it here.";
+        const string Explanation = "Removable: the pack slides out after you move a latch on the bottom, without tools. Internal: you have to unscrew the bottom cover. Most laptops of the last ten years are internal. Windows can't tell, so pick it here.";
         readonly Segments choice;
 
         public TrackCard(Theme t) : base(t)
@@ -37,7 +37,7 @@ namespace LanmeLio.Replace
 
         public override int MeasureHeight(int width)
         {
-            int th = Ui.WrappedHeight(Text1, T.Body, TextWidth(width));
+            int th = Ui.WrappedHeight(Explanation, T.Body, TextWidth(width));
             Size sz = choice.Preferred();
             // Stacked, the text comes first, then a 12 px gap, then the choice. Otherwise the
             // taller of the two sets the height, and the choice is centred vertically.
@@ -56,7 +56,7 @@ namespace LanmeLio.Replace
         protected override void PaintContent(Graphics g)
         {
             int tw = TextWidth(Width);
-            Ui.Wrapped(g, Text1, T.Body, Palette.Muted, new Rectangle(Pad, Pad + TitleHeight - T.S(4), tw, Ui.WrappedHeight(Text1, T.Body, tw)));
+            Ui.Wrapped(g, Explanation, T.Body, Palette.Muted, new Rectangle(Pad, Pad + TitleHeight - T.S(4), tw, Ui.WrappedHeight(Explanation, T.Body, tw)));
         }
     }
 }

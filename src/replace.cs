@@ -53,14 +53,14 @@ namespace LanmeLio.Replace {
             // With no packs, WorstPack stays 0 but is never used to index.
             Pack worst = packs.Count > 0 ? packs[n.WorstPack] : null;
             string worstHealth = worst != null && worst.Health != null ? Fmt.Percent(worst.Health.Value, 0) : null;
-            string who2 = packs.Count > 1 ? "Pack " + (n.WorstPack + 1) : "The battery";
+            string subject = packs.Count > 1 ? "Pack " + (n.WorstPack + 1) : "The battery";
 
             switch (n.Level) {
                 case NeedLevel.Now:
                     n.Headline = "Replace it now";
                     // Now and None only come from a measured health in OnePack, so worstHealth is
                     // set here. Swelling sets Now only after this switch.
-                    n.Summary = who2 + " holds only " + worstHealth + " of its capacity when new. Expect short runtimes and sudden shutdowns with charge still showing.";
+                    n.Summary = subject + " holds only " + worstHealth + " of its capacity when new. Expect short runtimes and sudden shutdowns with charge still showing.";
                     break;
                 case NeedLevel.Plan:
                     n.Headline = "Plan a replacement";
@@ -68,8 +68,8 @@ namespace LanmeLio.Replace {
                     // second text covers the cycles-only case, where health may be missing or at
                     // least 0.80.
                     n.Summary = worstHealth != null && worst.Health.Value < PlanBelow
-                        ? who2 + " holds " + worstHealth + " of its capacity when new. It still works, but the wear is noticeable, so find the right part before you need it."
-                        : who2 + " has been through " + Fmt.Plural(worst == null || worst.Cycles == null ? 0 : worst.Cycles.Value, "charge cycle", "charge cycles")
+                        ? subject + " holds " + worstHealth + " of its capacity when new. It still works, but the wear is noticeable, so find the right part before you need it."
+                        : subject + " has been through " + Fmt.Plural(worst == null || worst.Cycles == null ? 0 : worst.Cycles.Value, "charge cycle", "charge cycles")
                             + (worstHealth != null ? " and still holds " + worstHealth : "")
                             + ". Packs rarely last much longer, so find the right part before you need it.";
                     break;
@@ -302,13 +302,13 @@ namespace LanmeLio.Replace {
             // Blank input gives no finding, but text that was typed and can't be read gives a
             // warning.
             bool vGiven = !string.IsNullOrWhiteSpace(newVoltsText), wGiven = !string.IsNullOrWhiteSpace(newCapacityText);
-            bool s1, s2;
+            bool oldSure, newSure;
 
             if (vGiven && v == null) {
                 r.Add(new Finding(Tone.Warn, "Voltage not understood", "Type it like 11.4 V.", null));
             } else if (v != null && oldV != null) {
                 // Only the class numbers are compared. The sure flags are not used here.
-                int? a = Cells(oldV, out s1), b = Cells(v, out s2);
+                int? a = Cells(oldV, out oldSure), b = Cells(v, out newSure);
                 if (a != null && b != null && a != b) r.Add(new Finding(Tone.Bad, "Different voltage class: do not buy it", "Your pack is in the " + ClassName(a.Value) + ", the new one in the " + ClassName(b.Value) + ". The wrong class can damage the laptop or the battery.", Volts(v.Value)));
                 else if (a == null || b == null) r.Add(new Finding(Tone.Warn, "Voltage class unclear", "Compare the volts printed on the two labels. They have to belong to the same class.", Volts(v.Value)));
                 else if (Math.Abs(oldV.Value - v.Value) < 0.05) r.Add(new Finding(Tone.Good, "Same voltage", "Both labels say " + Volts(v.Value) + ".", Volts(v.Value)));

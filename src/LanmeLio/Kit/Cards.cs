@@ -532,7 +532,7 @@ namespace LanmeLio.Kit {
 
     /// <summary>The closing card of every page: a pointer to the maker's other tools on the site.</summary>
     internal sealed class ToolsCard : CardBase {
-        const string Text1 = "LanmeLio makes more small, free tools that read what Windows knows about a PC and explain it in plain words.";
+        const string Intro = "LanmeLio makes more small, free tools that read what Windows knows about a PC and explain it in plain words.";
         readonly FlatButton link;
 
         public ToolsCard(Theme t, IWin32Window owner) : base(t) {
@@ -550,7 +550,7 @@ namespace LanmeLio.Kit {
         int Side { get { return T.S(14); } }
 
         public override int MeasureHeight(int width) {
-            int text = Ui.WrappedHeight(Text1, T.Small, TextWidth(width));
+            int text = Ui.WrappedHeight(Intro, T.Small, TextWidth(width));
             return Side + (Below(width) ? text + T.S(6) + link.Height : Math.Max(text, link.Height)) + Side;
         }
 
@@ -565,9 +565,9 @@ namespace LanmeLio.Kit {
 
         protected override void PaintContent(Graphics g) {
             int tw = TextWidth(Width);
-            int th = Ui.WrappedHeight(Text1, T.Small, tw);
+            int th = Ui.WrappedHeight(Intro, T.Small, tw);
             int y = Below(Width) ? Side : (Height - th) / 2;
-            Ui.Wrapped(g, Text1, T.Small, Palette.Muted, new Rectangle(Pad, y, tw, th));
+            Ui.Wrapped(g, Intro, T.Small, Palette.Muted, new Rectangle(Pad, y, tw, th));
         }
     }
 }
