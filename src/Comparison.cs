@@ -101,19 +101,18 @@ namespace LanmeLio.Replace
             // These are copies, so the caller's lists are left untouched. Afterwards unused holds
             // old packs without a match, and unseen holds current packs without a match.
             var unused = new List<Pack>(before.Packs); var unseen = new List<Pack>(now);
-            bool differs = false;
             foreach (var o in before.Packs)
             {
                 // Matching is greedy and only takes a definite true. Each old pack takes the first
                 // current pack left that matches it.
-                var n = unseen.FirstOrDefault(x => { var s = LooksSame(o, x, days); return s == true; });
+                var n = unseen.FirstOrDefault(x => LooksSame(o, x, days) == true);
                 // Old and New become the first matched pair, so a Same result still has a pair for
                 // the table.
                 if (n != null) { unused.Remove(o); unseen.Remove(n); if (c.Old == null) { c.Old = o; c.New = n; } }
             }
             // The leftover pair can never score true, because unused[0] was already tried against
             // every pack still in unseen. So null means Unclear, and false means a definite swap.
-            if (unseen.Count > 0 && unused.Count > 0) { c.Old = unused[0]; c.New = unseen[0]; differs = LooksSame(c.Old, c.New, days) == null; c.Kind = differs ? CompareKind.Unclear : CompareKind.Swapped; }
+            if (unseen.Count > 0 && unused.Count > 0) { c.Old = unused[0]; c.New = unseen[0]; c.Kind = LooksSame(c.Old, c.New, days) == null ? CompareKind.Unclear : CompareKind.Swapped; }
             else if (unseen.Count > 0) { c.Kind = CompareKind.Swapped; c.New = unseen[0]; c.Old = null; }
             else { c.Kind = CompareKind.Same; }
 
@@ -198,12 +197,12 @@ namespace LanmeLio.Replace
                 {
                     // Bad is only given when both out flags from Spec.Cells are set. Otherwise the
                     // mismatch is only a Warn.
-                    if (oldSure && newSure != false) note(new Finding(Tone.Bad, "Different voltage class", "The old pack was in the " + Spec.ClassName(oc.Value) + ", the new one reports the " + Spec.ClassName(nc.Value) + ". Shut down, unplug the charger and compare the labels before you use it.", Spec.Volts(V(p).Value)));
+                    if (oldSure && newSure) note(new Finding(Tone.Bad, "Different voltage class", "The old pack was in the " + Spec.ClassName(oc.Value) + ", the new one reports the " + Spec.ClassName(nc.Value) + ". Shut down, unplug the charger and compare the labels before you use it.", Spec.Volts(V(p).Value)));
                     else note(new Finding(Tone.Warn, "Compare the volts on both labels", "The reported voltages point to different classes, but this reading is not reliable on every laptop.", Spec.Volts(V(p).Value)));
                 }
                 else if (oc != null && nc != null)
                 {
-                    if (oldSure && newSure != false) note(new Finding(Tone.Good, "Same voltage class", "Old and new both report the " + Spec.ClassName(oc.Value) + ".", Spec.Volts(V(p).Value)));
+                    if (oldSure && newSure) note(new Finding(Tone.Good, "Same voltage class", "Old and new both report the " + Spec.ClassName(oc.Value) + ".", Spec.Volts(V(p).Value)));
                 }
             }
 
@@ -246,7 +245,7 @@ namespace LanmeLio.Replace
                 // The difference is shown in percentage points. The wear has to fall by more than
                 // 2 points to show as Good.
                 Lines.Add(new CompareLine("Wear", wo == null ? "not reported" : Fmt.Percent(wo.Value, 0), wn == null ? "not reported" : Fmt.Percent(wn.Value, 0), wo != null && wn != null ? Signed((wn.Value - wo.Value) * 100, "0", " points") : null, wo != null && wn != null ? (wn.Value < wo.Value - 0.02 ? Tone.Good : wn.Value > wo.Value + 0.02 ? Tone.Bad : Tone.Neutral) : Tone.Neutral));
-                var co = o == null ? (int?)null : o.Cycles; var cn = n == null ? (int?)null : n.Cycles;
+                var co = o == null ? null : o.Cycles; var cn = n == null ? null : n.Cycles;
                 // Fewer cycles now than in the snapshot points to a fresher pack, so it shows as
                 // Good.
                 Lines.Add(new CompareLine("Charge cycles", co == null ? "not reported" : co.Value.ToString("#,0", C), cn == null ? "not reported" : cn.Value.ToString("#,0", C), co != null && cn != null ? Signed(cn.Value - co.Value, "#,0", "") : null, co != null && cn != null && cn.Value < co.Value ? Tone.Good : Tone.Neutral));

@@ -228,12 +228,12 @@ namespace LanmeLio.Replace
     /// </summary>
     sealed class CompareCard : CardBase
     {
-        private readonly System.Collections.Generic.List<CompareLine> rows = new System.Collections.Generic.List<CompareLine>();
+        private readonly List<CompareLine> rows = new List<CompareLine>();
         private string headA = "Before", headB = "Now";
 
         public CompareCard(Theme t) : base(t) { Title = "Old battery against new battery"; Span = 7; }
 
-        public void Set(string columnA, string columnB, System.Collections.Generic.IEnumerable<CompareLine> list)
+        public void Set(string columnA, string columnB, IEnumerable<CompareLine> list)
         {
             headA = columnA; headB = columnB;
             rows.Clear();
@@ -303,13 +303,13 @@ namespace LanmeLio.Replace
 
     sealed class BarsCard : CardBase
     {
-        private readonly System.Collections.Generic.List<Bar> bars = new System.Collections.Generic.List<Bar>();
+        private readonly List<Bar> bars = new List<Bar>();
         private string headline, note;
         private Tone tone = Tone.Neutral;
 
         public BarsCard(Theme t, string title) : base(t) { Title = title; Span = 5; }
 
-        public void Set(string newHeadline, Tone newTone, System.Collections.Generic.IEnumerable<Bar> list, string newNote)
+        public void Set(string newHeadline, Tone newTone, IEnumerable<Bar> list, string newNote)
         {
             headline = newHeadline; tone = newTone; note = newNote;
             bars.Clear();

@@ -891,7 +891,7 @@ namespace LanmeLio.Replace
             {
                 // An empty plan makes the hint show the pack's own value and not what the user
                 // typed.
-                double? v = p == null ? (double?)null : Guidance.Volts(p, new Plan());
+                double? v = p == null ? null : Guidance.Volts(p, new Plan());
                 return v == null ? "e.g. 11.4 V" : Spec.Volts(v.Value);
             }
             if (key == "wh") return p != null && p.DesignWh != null ? Fmt.WattHours(p.DesignWh.Value) : "Wh or mAh";

@@ -327,8 +327,8 @@ namespace LanmeLio.Replace
                 {
                     // Facts without detail text and bullets go into a list. A run of them shares
                     // one list, which is closed when the kind changes or the section ends.
-                    bool isList = l.Kind == LineKind.Fact && l.Text == null ? true
-                        : l.Kind == LineKind.Bullet;
+                    bool isList = l.Kind == LineKind.Fact && l.Text == null
+                        || l.Kind == LineKind.Bullet;
                     if (isList != inList)
                     {
                         sb.Append(isList ? "<ul class=\"facts\">\n" : "</ul>\n");

@@ -53,9 +53,8 @@ namespace LanmeLio.Replace
                 Directory.CreateDirectory(dir);
                 // The HTML gets no byte-order mark because it declares its charset. The text file
                 // gets one so encoding-guessing editors read the middle dots.
-                UTF8Encoding bom = new UTF8Encoding(false);
                 File.WriteAllText(Path.Combine(dir, "plan.html"),
-                    PlanExport.Html(data, plan, data.Taken), bom);
+                    PlanExport.Html(data, plan, data.Taken), new UTF8Encoding(false));
                 File.WriteAllText(Path.Combine(dir, "plan.txt"),
                     PlanExport.Text(data, plan, data.Taken), new UTF8Encoding(true));
                 return 0;

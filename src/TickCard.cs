@@ -208,7 +208,7 @@ namespace LanmeLio.Replace
 
             if (!string.IsNullOrEmpty(item.Value))
             {
-                Ui.Chip(g, t, item.Value, item.Tone == Tone.Info ? Tone.Info : item.Tone, TextLeft + tw - valueW + t.S(10), lift - t.S(1));
+                Ui.Chip(g, t, item.Value, item.Tone, TextLeft + tw - valueW + t.S(10), lift - t.S(1));
             }
 
             int dh = Ui.WrappedHeight(item.Detail, t.Small, tw);
