@@ -70,10 +70,10 @@ namespace LanmeLio.Replace
             InitialSize = new Size(1240, 860);
             PrivacyText = "Battery Replacement Assistant reads the battery details, the laptop model, the charger state, the BitLocker state, pending updates and the Fast Startup setting from Windows. It only reads and never changes a setting. Your answers, ticks, notes and the battery snapshot are saved on this PC only. Nothing is uploaded, and no serial numbers, user names or computer names are read. Links open lanmelio.com in your browser.";
 
-            AddHeaderButton("Refresh", "\uE72C", ButtonKind.Secondary, "Read the battery again (F5)", Start);
-            demoButton = AddHeaderButton(demo ? "My PC" : "Demo", demo ? "\uE7F8" : "\uE768", ButtonKind.Secondary, "Switch between sample data and this PC", ToggleDemo);
-            copyButton = AddHeaderButton("Copy plan", "\uE8C8", ButtonKind.Secondary, "Copy the whole plan as text", CopyPlan);
-            saveButton = AddHeaderButton("Save plan", "\uE74E", ButtonKind.Secondary, "Save the plan as a printable page or text file", SavePlan);
+            AddHeaderButton("Refresh", Glyphs.Refresh, ButtonKind.Secondary, "Read the battery again (F5)", Start);
+            demoButton = AddHeaderButton(demo ? "My PC" : "Demo", demo ? Glyphs.Computer : Glyphs.Play, ButtonKind.Secondary, "Switch between sample data and this PC", ToggleDemo);
+            copyButton = AddHeaderButton("Copy plan", Glyphs.Copy, ButtonKind.Secondary, "Copy the whole plan as text", CopyPlan);
+            saveButton = AddHeaderButton("Save plan", Glyphs.Save, ButtonKind.Secondary, "Save the plan as a printable page or text file", SavePlan);
             AddStandardButtons("/apps/battery-replacement-assistant");
 
             demoNotice = new NoticeCard(T);
@@ -215,7 +215,7 @@ namespace LanmeLio.Replace
             demo = !demo;
             demoAfter = demoSwollen = false;
             stage = 0;
-            demoButton.Glyph = demo ? "\uE7F8" : "\uE768";
+            demoButton.Glyph = demo ? Glyphs.Computer : Glyphs.Play;
             Header.Relabel(demoButton, demo ? "My PC" : "Demo");
             Start();
         }
@@ -248,8 +248,8 @@ namespace LanmeLio.Replace
                 KitProgram.LogError(ex);
                 SetSubtitle("Something went wrong");
                 MessageCard m = ShowMessage(Tone.Bad, "Could not read the battery", ex.Message);
-                m.AddAction("Try again", ButtonKind.Primary, "\uE72C", Start);
-                m.AddAction("Show demo", ButtonKind.Secondary, "\uE768", ToggleDemo);
+                m.AddAction("Try again", ButtonKind.Primary, Glyphs.Refresh, Start);
+                m.AddAction("Show demo", ButtonKind.Secondary, Glyphs.Play, ToggleDemo);
                 Relayout();
                 ContentReady();
             });
@@ -622,7 +622,7 @@ namespace LanmeLio.Replace
                 double h = p.Health.Value;
                 // Below 60% health is Bad, below 80% is Warn. For example, 0.52 is Bad and 0.75 is
                 // Warn.
-                Tone t = h < 0.6 ? Tone.Bad : h < 0.8 ? Tone.Warn : Tone.Good;
+                Tone t = h < Need.NowBelow ? Tone.Bad : h < Need.PlanBelow ? Tone.Warn : Tone.Good;
                 // The gauge is capped at 100, because reported full capacity can exceed the design
                 // capacity.
                 health.Set(Math.Min(100, h * 100), Fmt.Percent(h, 0), "of new", t,
@@ -710,9 +710,9 @@ namespace LanmeLio.Replace
                     ? "This looks like a laptop, but Windows reports no battery. The pack may be missing, disconnected or completely dead, and a dead pack is a good reason to replace it. The swelling check and the checklists work without battery data."
                     : "This looks like a desktop PC. Run the app on the laptop whose battery you want to replace. You can also use the swelling check and the checklists here and save them as a plan for another laptop, or open the demo to see what the app shows on a laptop.";
             message.Set(Tone.Info, "No laptop battery found", body, false);
-            message.AddAction("Show demo", ButtonKind.Primary, "\uE768", ToggleDemo);
-            message.AddAction("Swelling check", ButtonKind.Secondary, "\uEA18", () => ShowStage(StageSwell, true));
-            message.AddAction("Try again", ButtonKind.Secondary, "\uE72C", Start);
+            message.AddAction("Show demo", ButtonKind.Primary, Glyphs.Play, ToggleDemo);
+            message.AddAction("Swelling check", ButtonKind.Secondary, Glyphs.Shield, () => ShowStage(StageSwell, true));
+            message.AddAction("Try again", ButtonKind.Secondary, Glyphs.Refresh, Start);
             cards.Add(message);
 
             facts1.Title = "This PC";
@@ -870,7 +870,7 @@ namespace LanmeLio.Replace
             if (checks.Count > 0)
             {
                 List<Item> items = checks.Select(ToItem).ToList();
-                items.Add(new Item(Tone.Info, "Volts and capacity are only half of it", "The connector, the shape and the screw holes have to match as well. Go through the list below.") { Glyph = "\uE946" });
+                items.Add(new Item(Tone.Info, "Volts and capacity are only half of it", "The connector, the shape and the screw holes have to match as well. Go through the list below.") { Glyph = Glyphs.Info });
                 candidate.SetItems(items);
                 cards.Add(candidate);
             }
@@ -966,13 +966,13 @@ namespace LanmeLio.Replace
                 if (data.Packs.Count > 0)
                 {
                     message.Set(Tone.Info, "Save a snapshot before the swap", "The app then compares the old and the new battery: capacity, wear, cycles, voltage, name and the change in runtime. Without a snapshot there is nothing to compare with. Already swapped? New Battery Verifier checks the new pack against its label.", false);
-                    message.AddAction("Save snapshot now", ButtonKind.Primary, "\uE74E", SaveSnapshot);
-                    message.AddAction("New Battery Verifier", ButtonKind.Secondary, "\uE774", OpenVerifier);
+                    message.AddAction("Save snapshot now", ButtonKind.Primary, Glyphs.Save, SaveSnapshot);
+                    message.AddAction("New Battery Verifier", ButtonKind.Secondary, Glyphs.Globe, OpenVerifier);
                 }
                 else
                 {
                     message.Set(Tone.Info, "Nothing to compare here", "Windows reports no laptop battery on this PC. Run the app on the laptop, save a snapshot before the swap, and it compares the old battery with the new one afterwards.", false);
-                    message.AddAction("Show demo", ButtonKind.Primary, "\uE768", ToggleDemo);
+                    message.AddAction("Show demo", ButtonKind.Primary, Glyphs.Play, ToggleDemo);
                 }
                 cards.Add(message);
             }
@@ -1014,8 +1014,8 @@ namespace LanmeLio.Replace
                 if (plan.Before != null && data.Packs.Count > 0)
                     rows.Add(new Item(Tone.Info, "Snapshot from " + plan.Before.Taken.ToString("d MMM yyyy", C),
                         (plan.Before.DrawW != null ? "Power draw measured then: " + Fmt.Watts(plan.Before.DrawW.Value) + ". " : "Power draw not measured yet. Use the laptop on battery for a minute with this app open. ") +
-                        "Saving a new one replaces it.") { Glyph = "\uE850" }.WithAction("Save a new one", "\uE74E", SaveSnapshot));
-                rows.Add(new Item(Tone.Info, "Start over", "Deletes the snapshot, ticks, answers and notes, for example for another swap later.") { Glyph = "\uE72C" }.WithAction("Start over", null, StartOver));
+                        "Saving a new one replaces it.") { Glyph = Glyphs.Battery }.WithAction("Save a new one", Glyphs.Save, SaveSnapshot));
+                rows.Add(new Item(Tone.Info, "Start over", "Deletes the snapshot, ticks, answers and notes, for example for another swap later.") { Glyph = Glyphs.Refresh }.WithAction("Start over", null, StartOver));
                 planCard.SetItems(rows);
                 cards.Add(planCard);
             }

@@ -20,7 +20,7 @@ namespace LanmeLio.Replace
             Edge = Palette.Red;
             Accent = Palette.Red;
 
-            copy = new FlatButton(t, "Copy these steps", ButtonKind.Secondary, "\uE8C8");
+            copy = new FlatButton(t, "Copy these steps", ButtonKind.Secondary, Glyphs.Copy);
             copy.Click += delegate { if (CopyClicked != null) CopyClicked(); };
             AddButton(copy);
         }
