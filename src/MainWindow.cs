@@ -409,7 +409,7 @@ namespace LanmeLio.Replace
         {
             if (it.ActionKey == "snapshot") SaveSnapshot();
             else if (it.ActionKey == "save") SavePlan();
-            else if (it.ActionKey == "guide-pn") Links.Open(this, SiteLinks.Go("guide", SiteLinks.P("topic", "find-laptop-battery-part-number")));
+            else if (it.ActionKey == "guide-pn") Links.Open(this, SiteLinks.Url("guide", SiteLinks.Query("topic", "find-laptop-battery-part-number")));
         }
 
         private void OnAnswered(string id, Answer a)
@@ -790,9 +790,9 @@ namespace LanmeLio.Replace
                 if (pn != null) q["pn"] = pn;
                 // Rounded to whole watt-hours, so 41.4 becomes "41".
                 if (wh != null) q["wh"] = Math.Round(wh.Value).ToString("0", C);
-                Links.Open(this, SiteLinks.Go("battery", q));
+                Links.Open(this, SiteLinks.Url("battery", q));
             };
-            batteryCta.SecondaryAction = () => Links.Open(this, SiteLinks.Go("guide", SiteLinks.P("topic", "battery-specs-explained")));
+            batteryCta.SecondaryAction = () => Links.Open(this, SiteLinks.Url("guide", SiteLinks.Query("topic", "battery-specs-explained")));
         }
 
         private void RenderSafety()
@@ -954,7 +954,7 @@ namespace LanmeLio.Replace
             }
 
             guideCta.Set("Guide: replace a laptop battery", "Tools, internal and removable packs and how to recycle the old one, on one page you can open on your phone.", "Open the guide");
-            guideCta.PrimaryAction = () => Links.Open(this, SiteLinks.Go("guide", SiteLinks.P("topic", "replace-laptop-battery-safely")));
+            guideCta.PrimaryAction = () => Links.Open(this, SiteLinks.Url("guide", SiteLinks.Query("topic", "replace-laptop-battery-safely")));
             cards.Add(guideCta);
         }
 

@@ -437,7 +437,7 @@ namespace LanmeLio.Replace
             var t = T0.AddDays(-10);
             var old = P("HT03XL", 41040, 21340, 687); old.DesignVoltageMV = 11400;
             var old2 = P("HT03XL", 41040, 41910, 2); old2.DesignVoltageMV = 11400;
-            // The last argument is true here and false at 374, which turns a Same result from Warn
+            // The last argument is true here and false in same0 below, which turns a Same result from Warn
             // into Info.
             Func<Pack, Comparison> cmp = n => Comparison.Make(Snap(t, old), new List<Pack> { n }, T0, true);
 

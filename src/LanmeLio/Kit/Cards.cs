@@ -43,7 +43,7 @@ namespace LanmeLio.Kit {
             Invalidate();
         }
 
-        int Side { get { return T.S(14); } }
+        int VerticalPad { get { return T.S(14); } }
         int Icon { get { return T.S(22); } }
         int TextLeft { get { return Pad + Icon + T.S(12); } }
 
@@ -66,7 +66,7 @@ namespace LanmeLio.Kit {
         }
 
         public override int MeasureHeight(int width) {
-            int h = Side + RowHeight(width) + Side;
+            int h = VerticalPad + RowHeight(width) + VerticalPad;
             return Below(width) ? h + button.Height + T.S(10) : h;
         }
 
@@ -75,15 +75,15 @@ namespace LanmeLio.Kit {
             button.SetTheme(T);
             button.Compact = true;
             int row = RowHeight(Width);
-            if (Below(Width)) button.Location = new Point(TextLeft, Side + row + T.S(10));
-            else button.Location = new Point(Width - Pad - button.Width, Side + (row - button.Height) / 2);
+            if (Below(Width)) button.Location = new Point(TextLeft, VerticalPad + row + T.S(10));
+            else button.Location = new Point(Width - Pad - button.Width, VerticalPad + (row - button.Height) / 2);
         }
 
         protected override void PaintContent(Graphics g) {
             int row = RowHeight(Width);
             int tw = TextWidth(Width);
             int th = Ui.WrappedHeight(text, T.Body, tw);
-            int y = Side + (row - th) / 2;
+            int y = VerticalPad + (row - th) / 2;
             // The icon lines up with the first line of the text.
             int line = Ui.Measure("Ag", T.Body).Height;
             Ui.StatusIcon(g, tone, new RectangleF(Pad, y + (line - Icon) / 2f, Icon, Icon));
@@ -456,7 +456,7 @@ namespace LanmeLio.Kit {
         readonly FlatButton primary, secondary;
         string heading, body;
         /// <summary>Kept apart from secondary.Visible, which reads false while the card is off the page.</summary>
-        bool two;
+        bool hasSecondary;
 
         public CtaCard(Theme t) : base(t) {
             primary = new FlatButton(t, "", ButtonKind.Primary, Glyphs.Globe);
@@ -476,14 +476,14 @@ namespace LanmeLio.Kit {
         public void Set(string newTitle, string newBody, string primaryText, string secondaryText = null) {
             heading = newTitle; body = newBody;
             primary.SetText(primaryText);
-            two = secondaryText != null;
-            secondary.Visible = two;
-            if (two) secondary.SetText(secondaryText);
+            hasSecondary = secondaryText != null;
+            secondary.Visible = hasSecondary;
+            if (hasSecondary) secondary.SetText(secondaryText);
             LayoutChildren();
             Invalidate();
         }
 
-        int ButtonsWidth { get { return primary.Width + (two ? secondary.Width + T.S(8) : 0); } }
+        int ButtonsWidth { get { return primary.Width + (hasSecondary ? secondary.Width + T.S(8) : 0); } }
 
         /// <summary>The buttons go under the text when beside it the text would keep less than 320 pixels.</summary>
         bool Below(int width) { return width - Pad * 2 - ButtonsWidth - T.S(24) < T.S(320); }
@@ -547,11 +547,11 @@ namespace LanmeLio.Kit {
 
         int TextWidth(int width) { return Math.Max(T.S(120), width - Pad * 2 - (Below(width) ? 0 : link.Width + T.S(16))); }
 
-        int Side { get { return T.S(14); } }
+        int VerticalPad { get { return T.S(14); } }
 
         public override int MeasureHeight(int width) {
             int text = Ui.WrappedHeight(Intro, T.Small, TextWidth(width));
-            return Side + (Below(width) ? text + T.S(6) + link.Height : Math.Max(text, link.Height)) + Side;
+            return VerticalPad + (Below(width) ? text + T.S(6) + link.Height : Math.Max(text, link.Height)) + VerticalPad;
         }
 
         protected override void LayoutChildren() {
@@ -559,14 +559,14 @@ namespace LanmeLio.Kit {
             link.SetTheme(T);
             // The link's own padding is taken back on the left, so its text lines up with the
             // text above it.
-            if (Below(Width)) link.Location = new Point(Pad - T.S(6), Height - Side - link.Height);
+            if (Below(Width)) link.Location = new Point(Pad - T.S(6), Height - VerticalPad - link.Height);
             else link.Location = new Point(Width - Pad - link.Width, (Height - link.Height) / 2);
         }
 
         protected override void PaintContent(Graphics g) {
             int tw = TextWidth(Width);
             int th = Ui.WrappedHeight(Intro, T.Small, tw);
-            int y = Below(Width) ? Side : (Height - th) / 2;
+            int y = Below(Width) ? VerticalPad : (Height - th) / 2;
             Ui.Wrapped(g, Intro, T.Small, Palette.Muted, new Rectangle(Pad, y, tw, th));
         }
     }

@@ -6,7 +6,7 @@ namespace LanmeLio.Kit {
     /// <summary>Addresses of the site's pages, with their query built from named values.</summary>
     internal static class SiteLinks {
         /// <summary>The page's address; each value is URL-encoded, and an empty query adds nothing.</summary>
-        public static string Go(string page, IDictionary<string, string> query) {
+        public static string Url(string page, IDictionary<string, string> query) {
             StringBuilder b = new StringBuilder(AppInfo.SiteUrl("/" + page));
             char sep = '?';
             foreach (KeyValuePair<string, string> kv in query) {
@@ -17,7 +17,7 @@ namespace LanmeLio.Kit {
         }
 
         /// <summary>A query of one pair.</summary>
-        public static Dictionary<string, string> P(string key, string value) {
+        public static Dictionary<string, string> Query(string key, string value) {
             return new Dictionary<string, string> { { key, value } };
         }
 
